@@ -36,6 +36,26 @@ namespace SOLNOTEC.Devices
 		/// presses are still matched but raise nothing.
 		/// </summary>
 		public Action<AqaraButtons, int> onPressed;
+
+		/// <summary>
+		/// AqaraButtons
+		/// </summary>
+		public AqaraButtons(SOLNOTECAqara owner, AqaraState state, bool beside)
+		{
+			this.Owner = owner;
+			this.State = state;
+			// Beside another device object the ID gets the suffix "buttons" and the name cName.
+			AqaraDevice.establish(this, owner, state, 0, beside ? cId.Substring(1) : null);
+			if (beside)
+				Name = AqaraDevice.nameOf(state, cName);
+			List<AqaraTrait> events = state.Traits.Where(t => { return t.Code == AqaraElementCode.buttonEvent; }).ToList();
+			this.Endpoint = events.Count == 0 ? 0 : events[0].Endpoint;
+			// One entry per endpoint and event value, named by the endpoint and the event, e.g.
+			// (1, "1", "e1 single").
+			_Values = events.SelectMany(t => t.Enums.Select(v => Tuple.Create(t.Endpoint, v.Key, AqaraRelay.endpointName(state, t.Endpoint) + " " + v.Value))).ToList();
+			update();
+			isInitialized = true;
+		}
 		
 		/** IAqaraDevice *****************************************************/
 		#region IAqaraDevice

@@ -404,8 +404,8 @@ namespace SOLNOTEC.SDK.Aqara.Platform
             return true;
             }
         /// <summary>
-        /// Reads the marker as source, '|', ticks. It is "skipping" when the part before the last
-        /// '|' equals this source, and "recent" when the ticks after it are less than ten minutes
+        /// Reads the marker as source, ':', ticks. It is "skipping" when the part before the last
+        /// ':' equals this source, and "recent" when the ticks after it are less than ten minutes
         /// old.
         /// </summary>
         void beginLink(string username,
@@ -416,7 +416,7 @@ namespace SOLNOTEC.SDK.Aqara.Platform
                                             username,
                                             client));
             string previous   = usedToken(Strings.token);
-                   int    colon    = previous.LastIndexOf('|');
+                   int    colon    = previous.LastIndexOf(':');
             bool   skipping         = colon    >  0  &&
                                       previous.Substring(0, colon).Equals(sourceId(username), StringComparison.OrdinalIgnoreCase);
             long   ticks;
@@ -502,6 +502,15 @@ namespace SOLNOTEC.SDK.Aqara.Platform
                                      canSrc,
                                      newToken,
                                      ConfigurationController);
+            }
+        /// <summary>
+        /// Hands the client the newest saved token for canSrc and runs the link.
+        /// </summary>
+        bool runLink(bool push, Func<bool> proceed)
+            {
+            onConsole?.Invoke("Platform.runLink " + canSrc);
+            aqara.token = gnp().getSavedNewestFor(Strings.code, canSrc);
+            return aqara.link(push, proceed);
             }
         string sourceId(string username)
             {
