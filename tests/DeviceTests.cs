@@ -1,0 +1,212 @@
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using System.Text.RegularExpressions;
+using System.Threading;
+using AqaraCloud;
+using Newtonsoft.Json.Linq;
+using SOLNOTEC.BaseClass;
+using SOLNOTEC.Devices;
+using Xunit;
+
+namespace Tests
+{
+    /// <summary>Jobs 6-9: the device objects a link makes, writing to the cloud stand-in in-process; job 16: the weather beans.</summary>
+    public class DeviceTests : IDisposable
+    {
+        const string User = "user@example.com";
+        readonly ConcurrentQueue<string> lines = new ConcurrentQueue<string>();
+        readonly List<SOLNOTECBaseDevice> devices = new List<SOLNOTECBaseDevice>();
+        readonly AqaraCloudServer cloud;
+        readonly SOLNOTECAqara client;
+
+        public DeviceTests()
+        {
+            cloud = new AqaraCloudServer(Path.Combine(AppContext.BaseDirectory, "devices.json")) { Output = lines.Enqueue };
+            cloud.Start();
+            client = new SOLNOTECAqara { appId = "app1", keyId = "key1", appKey = "secret1", region = "us",
+                                         apiBase = cloud.ApiBase, pushServer = cloud.PushServer, onAdd = devices.Add };
+            Assert.True(client.requestCode(User));
+            string code = lines.Select(l => Regex.Match(l, @"^code for .*: (\d+)$")).Last(m => m.Success).Groups[1].Value;
+            Assert.True(client.signIn(User, code));
+            Assert.True(client.link(false, () => true));
+        }
+
+        public void Dispose()
+        {
+            client.Dispose();
+            cloud.Dispose();
+        }
+
+        T Get<T>(string id) where T : SOLNOTECBaseDevice => devices.OfType<T>().Single(d => d.ID == id);
+
+        // What the stand-in stored while a ran, as "code=value", prefixed by "did endpoint" when not d's own.
+        string[] Writes(IAqaraDevice d, Action a)
+        {
+            while (lines.TryDequeue(out _)) { }
+            a();
+            return lines.Select(l => Regex.Match(l, @"^(\S+ \d+) \S+ (\S+) = (.*)$")).Where(m => m.Success)
+                .Select(m => (m.Groups[1].Value == d.DeviceId + " " + d.Endpoint ? "" : m.Groups[1].Value + " ")
+                    + m.Groups[2].Value + "=" + AqaraState.text(JToken.Parse(m.Groups[3].Value))).ToArray();
+        }
+
+        // A state built from trait JSON the way SOLNOTECAqara.link builds it.
+        static AqaraState State(string did, string model, string endpoints)
+        {
+            JObject o = JObject.Parse($"{{did:'{did}',name:'Made',model:'{model}',endpoints:{endpoints}}}");
+            AqaraState s = AqaraState.parse(o);
+            s.Traits = AqaraState.traitsOf(o);
+            foreach (JObject e in o["endpoints"]) foreach (JObject f in e["functions"]) foreach (JObject t in f["traits"])
+                if (t["value"] != null) s.set((int)e["endpoint"], (string)f["function"], (string)t["code"], t["value"]);
+            return s;
+        }
+
+        [Fact] // job 6
+        public void LightsWriteOnOffLevelTemperatureAndColourInEachTraitsScale()
+        {
+            AqaraLight cct = Get<AqaraLight>("lumi.light1"), rgb = Get<AqaraLight>("lumi.light2");
+            // mired 153..370 holding 250, level 80 of 100
+            Assert.True(cct.isMired && cct.isDimmable && cct.isCCT && !cct.isColor && cct.isOn);
+            Assert.Equal((4000L, 2703L, 6536L, 0.8), (cct.T, cct.cct.min, cct.cct.max, cct.I));
+            cct.T = 5000;
+            Assert.Equal(new[] { "color_temperature=200" }, Writes(cct, cct.setT));
+            cct.T = 10000; // clamped to 6536 K, 153 mired
+            Assert.Equal(new[] { "color_temperature=153" }, Writes(cct, cct.setT));
+            cct.I = 0.5; // already on: the level alone
+            Assert.Equal(new[] { "brightness=50" }, Writes(cct, cct.setI));
+            cct.I = 0;
+            Assert.Equal(new[] { "light_on=False" }, Writes(cct, cct.setI));
+            Assert.Equal(new[] { "light_on=True" }, Writes(cct, cct.setOn));
+
+            // kelvin 2700..6500, off, level 127 of 254, hue 120 of 360, saturation 50 of 100
+            Assert.True(!rgb.isMired && rgb.isColor && !rgb.isOn);
+            Assert.Equal((0.0, 1 / 3.0, 0.5), (rgb.I, rgb.H, rgb.S));
+            rgb.T = 3000;
+            Assert.Equal(new[] { "color_temperature=3000" }, Writes(rgb, rgb.setT));
+            rgb.I = 0.5; // off: level first, then on
+            Assert.Equal(new[] { "brightness=127", "light_on=True" }, Writes(rgb, rgb.setI));
+            rgb.H = 0.25; rgb.S = 0.4; rgb.I = 1;
+            Assert.Equal(new[] { "hue=90", "saturation=40", "brightness=254", "light_on=True" },
+                Writes(rgb, rgb.setHSV));
+            rgb.R = 0; rgb.G = 0; rgb.B = 255; rgb.I = 0; // blue, without a level
+            Assert.Equal(new[] { "hue=240", "saturation=100" }, Writes(rgb, rgb.setRGB));
+            Assert.Empty(Writes(cct, cct.setRGB)); // not a colour light
+        }
+
+        [Theory]
+        [InlineData(255, 128, 0, 30.1, 1)]     // red highest
+        [InlineData(255, 0, 128, 329.9, 1)]    // a negative hue wraps
+        [InlineData(64, 128, 128, 180, 0.5)]   // green highest, half saturated
+        [InlineData(128, 128, 128, 0, 0)]      // grey: no hue
+        public void RGBtoHSVComputesHueAndSaturation(long r, long g, long b, double degrees, double s)
+        {
+            SOLNOTECLightDevice light = new SOLNOTECLightDevice { R = r, G = g, B = b, H = 0.9, S = 0.9 };
+            SOLNOTECLightDevice.RGBtoHSV(light);
+            Assert.Equal(degrees, light.H * 360, 1);
+            Assert.Equal(s, light.S, 3);
+        }
+
+        [Fact] // job 7
+        public void CoversOpenCloseStopAndPositionWithAndWithoutAPositionTraitAndInverted()
+        {
+            AqaraCover c = Get<AqaraCover>("lumi.curtain1");
+            Assert.Equal((SOLNOTECCoverCat.curtain, SOLNOTECMoveState.closed, 0.0, true, true), (c.Category, c.state, c.position, c.hasPosition, c.hasStop));
+            Assert.Equal(new[] { "curtain_operation=0" }, Writes(c, c.setOpen));
+            Assert.Equal(new[] { "curtain_operation=1" }, Writes(c, c.setClose));
+            Assert.Equal(new[] { "curtain_operation=2" }, Writes(c, c.setStop));
+            Assert.Equal(new[] { "current_position=46" }, Writes(c, () => c.setPosition(0.456)));
+
+            client.invertPosition = true; // the stored 0 now reads as open
+            c.update();
+            Assert.Equal((1.0, SOLNOTECMoveState.open), (c.position, c.state));
+            Assert.Equal(new[] { "current_position=70" }, Writes(c, () => c.setPosition(0.3)));
+            client.invertPosition = false;
+
+            // a read-only position: positions go to the nearest end; "pause" is the stop value
+            AqaraCover shade = new AqaraCover(client, State("lumi.curtain1", "lumi.shade.s1", @"[{endpoint:1,functions:[{function:'curtain',traits:[
+                {code:'current_position',spec:{writable:false},value:40},
+                {code:'curtain_operation',spec:{writable:true,enums:[{value:'0',name:'Open'},{value:'1',name:'Close'},{value:'3',name:'Pause'}]}}]}]}]"), 1, false);
+            Assert.Equal((SOLNOTECCoverCat.rollershade, SOLNOTECMoveState.stopped, 0.4, false), (shade.Category, shade.state, shade.position, shade.hasPosition));
+            Assert.Equal(new[] { "curtain_operation=0" }, Writes(shade, () => shade.setPosition(0.7)));
+            Assert.Equal(new[] { "curtain_operation=1" }, Writes(shade, () => shade.setPosition(0.2)));
+            Assert.Equal(new[] { "curtain_operation=3" }, Writes(shade, shade.setStop));
+        }
+
+        [Fact] // job 8
+        public void RelaysSwitchOnAndOffAndAReadOnlyOneSendsNothing()
+        {
+            AqaraRelay left = Get<AqaraRelay>("lumi.switch1:e1"), right = Get<AqaraRelay>("lumi.switch1:e2"), plug = Get<AqaraRelay>("lumi.plug1");
+            Assert.Equal(("Wall Switch: Right", SOLNOTECSwitchCat.switch_, true), (right.Name, right.Category, right.isOn));
+            Assert.Equal((SOLNOTECSwitchCat.outlet, false), (plug.Category, left.isOn));
+            Assert.Equal(new[] { "on_off=True" }, Writes(left, left.setClose));
+            Assert.Equal(new[] { "on_off=False" }, Writes(right, right.setOpen));
+            Assert.Equal(new[] { "on_off=False" }, Writes(plug, plug.setOpen));
+
+            AqaraRelay fixedOne = new AqaraRelay(client, State("lumi.switch1", "lumi.switch.n1",
+                "[{endpoint:1,functions:[{function:'switch',traits:[{code:'on_off',spec:{writable:false},value:true}]}]}]"), 1, false);
+            Assert.True(fixedOne.isReadOnly && fixedOne.isOn);
+            Assert.Empty(Writes(fixedOne, () => { fixedOne.setClose(); fixedOne.setOpen(); }));
+        }
+
+        [Fact] // job 9
+        public void SensorsTakeTheirKindAndConvertTheirReadings()
+        {
+            AqaraSensor motion = Get<AqaraSensor>("lumi.motion1"), climate = Get<AqaraSensor>("lumi.weather1"), meter = Get<AqaraSensor>("lumi.plug1:sensor");
+            Assert.Equal(("motion", 1, false, 120L, 90L, false), (motion.Kind, motion.Endpoint, motion.isOn, motion.lightLevel, motion.batteryLevel, motion.hasTemperature));
+            motion.State.set(1, "sensor", "motion_state", true);
+            motion.update();
+            Assert.True(motion.isOn);
+            // hundredths of a degree and of a percent, pascals
+            Assert.Equal((23.5, 46L, 1013.25, 75L), (climate.temperature, climate.humidity, climate.pressure, climate.batteryLevel));
+            Assert.True(climate.hasTemperature && climate.hasHumidity && climate.hasPressure && climate.hasBatteryLevel && climate.Kind == null);
+            Assert.Equal("Plug: Readings", meter.Name);
+            Assert.Equal((12.5, 3.4, 230.1, 0.06), (meter.powerMeter.power, meter.powerMeter.energy, meter.powerMeter.voltage, meter.powerMeter.amperage));
+            Assert.True(meter.powerMeter.hasPower && meter.powerMeter.hasEnergy && meter.powerMeter.hasVoltage && meter.powerMeter.hasAmperage);
+
+            // a battery out of 200 and kilopascals
+            AqaraSensor made = new AqaraSensor(client, State("lumi.made1", "lumi.sensor.x", @"[{endpoint:1,functions:[{function:'sensor',traits:[
+                {code:'battery',spec:{max:200},value:150},{code:'pressure',value:101.3}]}]}]"), false);
+            Assert.Equal((75L, 1013.0), (made.batteryLevel, Math.Round(made.pressure, 6)));
+        }
+
+        [Fact] // job 9: the orientation hold
+        public void AnOrientationSensorHoldsADetectionForAtLeastFiveSeconds()
+        {
+            client.holdSeconds = 1;
+            AqaraSensor tilt = new AqaraSensor(client, State("lumi.vibration1", "lumi.vibration.v1",
+                "[{endpoint:1,functions:[{function:'sensor',traits:[{code:'3.51.85',value:0}]}]}]"), false);
+            Assert.Equal(("orientation", false), (tilt.Kind, tilt.isOn));
+            Stopwatch watch = Stopwatch.StartNew();
+            tilt.motion();
+            tilt.motion(); // the second hold replaces the first
+            tilt.update(); // the value is not a detection
+            Assert.True(tilt.isOn);
+            while (tilt.isOn && watch.Elapsed < TimeSpan.FromSeconds(10))
+                Thread.Sleep(50);
+            Assert.False(tilt.isOn);
+            Assert.InRange(watch.Elapsed.TotalSeconds, 4.9, 8);
+        }
+
+        [Fact] // job 16
+        public void WeatherBeansWriteTheirLogLines()
+        {
+            CultureInfo.CurrentCulture = CultureInfo.InvariantCulture;
+            SOLNOTECWeatherDevice d = new SOLNOTECWeatherDevice { ID = "w1", Name = "Roof", hasTemperature = true, temperature = 21.5, hasHumidity = true, humidity = 60,
+                hasWind = true, windSpeed = 3.2, windGust = 5.1, windDirection = 270, hasRain = true, isRaining = true, rainToday = 1.2,
+                hasLightning = true, lightningCount = 2, lightningDistance = 3 };
+            d.forecast.Add(new SOLNOTECWeatherForecast { date = new DateTime(2024, 5, 1, 14, 0, 0), conditions = "rain", high = 18.46, low = 9, precipChance = 40 });
+            Assert.Equal("device: w1 \"Roof\" 21.5/60/3.2+5.1-270.0/True+1.2/2*3.0/1f", d.ToString());
+            Assert.Equal("device: w1 \"Roof\" ?/?/?/?/?/0f", new SOLNOTECWeatherDevice { ID = "w1", Name = "Roof" }.ToString());
+            Assert.Equal("14:00:00 rain* 18.5/9.0 40%", d.forecast[0].ToString());
+            DateTime start = new DateTime(2024, 5, 1, 6, 0, 0), end = start.AddHours(12);
+            Assert.Equal($"Flood Watch (Moderate) {start} - {end}",
+                new SOLNOTECWeatherAlert { id = "a1", eventName = "Flood Watch", headline = "h", severity = "Moderate", start = start, end = end }.ToString());
+            Assert.Equal("( s1 \"Pool\" temperature missing 24.5°/-1%|0|False )",
+                new SOLNOTECWeatherSensor { id = "s1", name = "Pool", kind = SOLNOTECWeatherSensorKind.temperature, temperature = 24.5 }.ToString());
+        }
+    }
+}
