@@ -10,6 +10,7 @@ using AqaraCloud;
 using Newtonsoft.Json.Linq;
 using SOLNOTEC.BaseClass;
 using SOLNOTEC.Devices;
+using SOLNOTEC.SDK.Device;
 using Xunit;
 
 namespace Tests
@@ -163,9 +164,11 @@ namespace Tests
             tilt.motion(); // the second hold replaces the first
             tilt.update(); // the value is not a detection
             Assert.True(tilt.isOn);
-            while (tilt.isOn && watch.Elapsed < TimeSpan.FromSeconds(10))
+            var shown = new CPLLCSDKPairedBinarySensor(null, tilt, null, "Tilted", "Tilt"); // the host's wrapper, refreshed as Platform does
+            client.onUpdate = d => { if (d == tilt) shown.refresh(); };
+            while (shown.Detected && watch.Elapsed < TimeSpan.FromSeconds(10))
                 Thread.Sleep(50);
-            Assert.False(tilt.isOn);
+            Assert.False(tilt.isOn || shown.Detected);
             Assert.InRange(watch.Elapsed.TotalSeconds, 4.9, 8);
         }
 

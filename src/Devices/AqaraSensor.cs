@@ -265,6 +265,7 @@ public class AqaraSensor : SOLNOTECSensorDevice, IAqaraDevice
             if (generation == this.holdGeneration)
             {
                 this.isOn = false;
+                Owner.onUpdate?.Invoke(this);
             }
         }, Math.Max(5, Owner.holdSeconds), false, false);
     }
