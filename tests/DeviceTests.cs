@@ -123,6 +123,15 @@ namespace Tests
             Assert.Equal("curtain_operation=0", Writes(shade, () => shade.setPosition(0.7)));
             Assert.Equal("curtain_operation=1", Writes(shade, () => shade.setPosition(0.2)));
             Assert.Equal("curtain_operation=3", Writes(shade, shade.setStop));
+
+            // two curtains on one device: each moves through its own endpoint's command trait
+            JObject two = JObject.Parse(@"{did:'lumi.curtain1',model:'lumi.curtain.c2',endpoints:[
+                {endpoint:2,functions:[{function:'curtain',traits:[{code:'current_position',spec:{}},{code:'curtain_operation',spec:{writable:true,enums:[{value:'5',name:'Open'}]}}]}]},
+                {endpoint:1,functions:[{function:'curtain',traits:[{code:'current_position',spec:{}},{code:'curtain_operation',spec:{writable:true,enums:[{value:'0',name:'Open'}]}}]}]}]}");
+            AqaraState twoState = AqaraState.parse(two);
+            twoState.Traits = AqaraState.traitsOf(two);
+            var first = new AqaraCover(client, twoState, 1, true);
+            Assert.Equal("curtain_operation=0", Writes(first, first.setOpen));
         }
 
         [Fact] // job 8
@@ -131,6 +140,7 @@ namespace Tests
             AqaraRelay left = Get<AqaraRelay>("lumi.switch1:e1"), right = Get<AqaraRelay>("lumi.switch1:e2"), plug = Get<AqaraRelay>("lumi.plug1");
             Assert.Equal(("Wall Switch: Right", SOLNOTECSwitchCat.switch_, true), (right.Name, right.Category, right.isOn));
             Assert.Equal((SOLNOTECSwitchCat.outlet, false), (plug.Category, left.isOn));
+            Assert.Equal((SOLNOTECMoveState.open, SOLNOTECMoveState.closed), (left.state, right.state)); // on is closed, as setClose writes
             Assert.Equal("on_off=True", Writes(left, left.setClose));
             Assert.Equal("on_off=False", Writes(right, right.setOpen));
             var fixedOne = new AqaraRelay(client, State("lumi.switch1", "lumi.switch.n1", "switch", "[{code:'on_off',value:true}]"), 1, false);

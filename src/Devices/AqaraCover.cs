@@ -53,9 +53,8 @@ namespace SOLNOTEC.Devices
 				Name = AqaraDevice.nameOf(state, AqaraRelay.endpointName(state, endpoint));
 
 			_Position = state.trait(AqaraElementCode.currentPosition, endpoint);
-			// Unlike _Position, this takes the first windowOpenSetting trait of the whole device,
-			// whatever its endpoint.
-			_TargetPosition = state.Traits.FirstOrDefault(t => { return t.Code == AqaraElementCode.windowOpenSetting; });
+			// The endpoint's own windowOpenSetting trait; without one, the first of the whole device.
+			_TargetPosition = state.trait(AqaraElementCode.windowOpenSetting, endpoint) ?? state.Traits.FirstOrDefault(t => { return t.Code == AqaraElementCode.windowOpenSetting; });
 			_OpenValue = _TargetPosition == null ? null : _TargetPosition.valueOf(new string[] { AqaraElementCode.setOpen });
 			_CloseValue = _TargetPosition == null ? null : _TargetPosition.valueOf(new string[] { AqaraElementCode.setClose });
 			_StopValue = _TargetPosition == null ? null : _TargetPosition.valueOf(new string[] { AqaraElementCode.setStop, AqaraElementCode.windowOpenStop });

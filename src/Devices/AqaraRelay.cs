@@ -91,8 +91,8 @@ public class AqaraRelay : SOLNOTECRelayDevice, IAqaraDevice
             }
 
             isOn = (bool)on;
-            // On is shown as the open state and off as closed.
-            state = isOn ? SOLNOTECMoveState.open : SOLNOTECMoveState.closed;
+            // On is shown as the closed state, as setClose writes it, and off as open.
+            state = isOn ? SOLNOTECMoveState.closed : SOLNOTECMoveState.open;
         }
         catch (Exception ex)
         {

@@ -586,7 +586,7 @@ namespace SOLNOTEC.SDK.Aqara.Platform
                         case Env.occupancy:return new CPLLCSDKPairedSensor         (this, r, gng(), SOLNOTECSensorKind.occupancy);
                         case Env.leak:     return new CPLLCSDKPairedSensor         (this, r, gng(), SOLNOTECSensorKind.water);
                         case Env.lux:      return new CPLLCSDKPairedBinarySensor   (this, r, gng(), Strings.lux, Strings.luxHint);
-                        case Env.tilt:     return new CPLLCSDKPairedBinarySensor   (this, r, gng(), Strings.angle, Strings.luxHint);
+                        case Env.tilt:     return new CPLLCSDKPairedBinarySensor   (this, r, gng(), Strings.angle, Strings.angleHint);
                         default:           return new CPLLCSDKPairedSensor         (this, r, gng(), SOLNOTECSensorKind.none);
                         }
                 // Relays in the outlet category become outlets, and every other relay becomes a

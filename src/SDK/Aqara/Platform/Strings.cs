@@ -51,6 +51,7 @@ namespace SOLNOTEC.SDK.Aqara.Platform
         public const string lux = "Bright";
         public const string angle = "Tilted";
         public const string luxHint = "On while the sensor reports it.";
+        public const string angleHint = "On while the sensor is tilted.";
         public const string topErr = "Platform could not start";
         public const string applyError = "Applying the settings failed";
         public const string incorrectIPExplained = "The region does not match the Aqara account; choose the account's region and apply again.";
