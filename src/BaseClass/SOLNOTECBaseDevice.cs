@@ -18,7 +18,7 @@ namespace SOLNOTEC.BaseClass
 		public const string TRAIT_LIGHT_ON = "light_on";
 		public const string TRAIT_BRIGHTNESS = "brightness";
 		public const string TRAIT_COLOR_TEMP = "color_temperature";
-		public const string TRAIT_LEVEL = "hue";
+		public const string TRAIT_HUE = "hue";
 		public const string TRAIT_SATURATION = "saturation";
 		public const string TRAIT_MOTION_STATE = "motion_state";
 		public const string TRAIT_OCCUPANCY_STATUS = "occupancy_status";

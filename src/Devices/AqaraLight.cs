@@ -18,7 +18,7 @@ public class AqaraLight : SOLNOTECLightDevice, IAqaraDevice
     private AqaraTrait? lightTrait;                                     // on/off
     private AqaraTrait? brightnessTrait;                                // writable = dimmable
     private AqaraTrait? colorTempTrait;                                 // writable = CCT
-    private AqaraTrait? levelTrait;                                     // hue, writable = color light
+    private AqaraTrait? hueTrait;                                       // writable = color light
     private AqaraTrait? saturationTrait;
     /// <summary>
     /// Last known level as a fraction from 0 to 1, starting at full. It is kept across updates, so
@@ -46,7 +46,7 @@ public class AqaraLight : SOLNOTECLightDevice, IAqaraDevice
         lightTrait = state.trait(TRAIT_LIGHT_ON, endpoint);
         brightnessTrait = state.trait(TRAIT_BRIGHTNESS, endpoint);
         colorTempTrait = state.trait(TRAIT_COLOR_TEMP, endpoint);
-        levelTrait = state.trait(TRAIT_LEVEL, endpoint);
+        hueTrait = state.trait(TRAIT_HUE, endpoint);
         saturationTrait = state.trait(TRAIT_SATURATION, endpoint);
 
         TTunitMs = 1;
@@ -59,11 +59,11 @@ public class AqaraLight : SOLNOTECLightDevice, IAqaraDevice
         isCCT = colorTempTrait != null && colorTempTrait.isWritable;
         // Colour needs both a hue and a saturation trait, but only the hue trait's writability is
         // checked.
-        isColor = levelTrait != null && saturationTrait != null && levelTrait.isWritable;
+        isColor = hueTrait != null && saturationTrait != null && hueTrait.isWritable;
         // A maximum of 1000 or less is taken as mireds rather than kelvin, and a trait with no
         // maximum is assumed to be mireds (500). With no temperature trait at all, isMired is
         // false.
-        isMired = colorTempTrait != null && (colorTempTrait.Max ?? 500) <= (double)1000;
+        isMired = colorTempTrait != null && (colorTempTrait.Max ?? 500) <= 1000;
 
         if (isMired)
         {
@@ -123,7 +123,7 @@ public class AqaraLight : SOLNOTECLightDevice, IAqaraDevice
         }
 
         return s.has(TRAIT_BRIGHTNESS, e) || s.has(TRAIT_COLOR_TEMP, e) ||
-            s.has(TRAIT_LEVEL, e) ||
+            s.has(TRAIT_HUE, e) ||
             s.endpointType(e).IndexOf("singlefirelive", StringComparison.OrdinalIgnoreCase) >= 0;
     }
 
@@ -166,14 +166,14 @@ public class AqaraLight : SOLNOTECLightDevice, IAqaraDevice
                 T = (int)Math.Round(isMired ? 1000000 / (double)ct : (double)ct);
             }
 
-            double? hue = State.getDouble(TRAIT_LEVEL, Endpoint);
+            double? hue = State.getDouble(TRAIT_HUE, Endpoint);
             double? sat = State.getDouble(TRAIT_SATURATION, Endpoint);
 
             if (isColor && hue != null)
             {
                 // Hue and saturation are divided by the trait maximum (360 and 100 by default) and
                 // clamped to 0..1, so a hue of 90 gives 0.25.
-                H = Math.Min(1.0, Math.Max(0.0, (double)hue / (levelTrait!.Max ?? 360)));
+                H = Math.Min(1.0, Math.Max(0.0, (double)hue / (hueTrait!.Max ?? 360)));
             }
 
             if (isColor && sat != null)
@@ -308,7 +308,7 @@ public class AqaraLight : SOLNOTECLightDevice, IAqaraDevice
 
         // H and S are clamped to 0..1 and scaled up to each trait's maximum, so H = 0.25 with Max
         // 360 sends 90.
-        Owner.set(this, levelTrait!, Math.Round(Math.Min(1, Math.Max(0, H)) * (levelTrait!.Max ?? 360)));
+        Owner.set(this, hueTrait!, Math.Round(Math.Min(1, Math.Max(0, H)) * (hueTrait!.Max ?? 360)));
         Owner.set(this, saturationTrait!, Math.Round(Math.Min(1, Math.Max(0, S)) * (saturationTrait!.Max ?? 100)));
 
         // With the level included, a zero level does not switch the light off here; only a
