@@ -39,12 +39,12 @@ namespace SOLNOTEC.SDK.Aqara.Platform
         /// Fingerprint of the settings behind the last successful link. aplSettings skips relinking
         /// while it matches, and clearing it forces a new link on the next apply.
         /// </summary>
-        volatile string linkHost = string.Empty;
+        volatile string linkedSettings = string.Empty;
         /// <summary>
         /// Source (appId:region:username) that storeToken saves tokens under, so it must be set
         /// before a sign-in or link can report a token.
         /// </summary>
-        volatile string canSrc = string.Empty;
+        volatile string tokenSource = string.Empty;
         public Platform(DriverControllerCreationArgs args,
                         DriverImplementationResources resources)
                      : base(args, resources, host, Strings.host, Local.LanguageResource)
@@ -98,15 +98,15 @@ namespace SOLNOTEC.SDK.Aqara.Platform
             onConsole?.Invoke("Platform.addOptions");
             beginPlatform(false);
             gnp().addStep(Strings.application);
-            gnp().addString(Strings.keyIDName,
-                            Strings.keyIDPopup,
-                            Strings.keyIDPrompt,
-                            string.Empty,
-                            true,
-                            false);
             gnp().addString(Strings.appIDName,
                             Strings.appIDPopup,
                             Strings.appIDPrompt,
+                            string.Empty,
+                            true,
+                            false);
+            gnp().addString(Strings.keyIDName,
+                            Strings.keyIDPopup,
+                            Strings.keyIDPrompt,
                             string.Empty,
                             true,
                             false);
@@ -151,11 +151,11 @@ namespace SOLNOTEC.SDK.Aqara.Platform
                                 false,
                                 false);
                 }
-            // Hidden slots: code holds tokens per source (storeToken, usedHash), codeSrc holds the
-            // last password tried (aplLogin), and token holds the code-request marker (beginLink).
-            gnp().addSaved(Strings.code,    string.Empty);
-            gnp().addSaved(Strings.codeSrc, string.Empty);
-            gnp().addSaved(Strings.token,   string.Empty);
+            // Hidden slots: tokens per source (storeToken, savedToken), the last password tried
+            // (aplLogin), and the code-request marker (beginLink).
+            gnp().addSaved(Strings.tokens,      string.Empty);
+            gnp().addSaved(Strings.lastCode,    string.Empty);
+            gnp().addSaved(Strings.codeRequest, string.Empty);
             establishSOLNOTEC();
             gnp().addAsLights();
             gnp().addNativeSensors();
@@ -250,8 +250,8 @@ namespace SOLNOTEC.SDK.Aqara.Platform
                                            aqara.region};
                         try
                             {
-                            aqara.appId      =       getOption(Strings.keyIDName);
-                            aqara.keyId      =       getOption(Strings.appIDName);
+                            aqara.appId      =       getOption(Strings.appIDName);
+                            aqara.keyId      =       getOption(Strings.keyIDName);
                             aqara.appKey     =       getOption(Strings.appSecName);
                             aqara.region     =       getOption(Strings.regionName).ToLowerInvariant();
                             bool   developer =        SOLNOTECLicenseFiles.isDevelopment();
@@ -272,11 +272,11 @@ namespace SOLNOTEC.SDK.Aqara.Platform
                                  username       == string.Empty)
                                 {
                                 if  (aqara.appId == string.Empty)
-                                     invalidOption(Strings.keyIDName,
-                                                   Env.LanguageResource.keyIDInvalid);
-                                if  (aqara.keyId == string.Empty)
                                      invalidOption(Strings.appIDName,
                                                    Env.LanguageResource.appIDInvalid);
+                                if  (aqara.keyId == string.Empty)
+                                     invalidOption(Strings.keyIDName,
+                                                   Env.LanguageResource.keyIDInvalid);
                                 if  (aqara.appKey == string.Empty)
                                      invalidOption(Strings.appSecName,
                                                    Env.LanguageResource.appSecInvalid);
@@ -287,8 +287,8 @@ namespace SOLNOTEC.SDK.Aqara.Platform
                                 }
                             // Only an explicit false counts as the app not being enabled. A null
                             // answer lets the apply continue.
-                            bool? clientResult = aqara.checkLogin();
-                            if  (clientResult == false)
+                            bool? enabled = aqara.checkLogin();
+                            if  (enabled == false)
                                 {
                                 invalidOption(Strings.appSecName,
                                               Env.LanguageResource.appNotEnabled);
@@ -302,8 +302,8 @@ namespace SOLNOTEC.SDK.Aqara.Platform
                             usedKeys    = signIn;
                             // An empty result means no token is saved for this app, region and
                             // user, so an emailed code is requested instead of linking.
-                            string canInit = usedHash(username);
-                            if  (canInit == string.Empty)
+                            string token = savedToken(username);
+                            if  (token == string.Empty)
                                 {
                                  beginLink(username, client);
                                  return;
@@ -321,20 +321,20 @@ namespace SOLNOTEC.SDK.Aqara.Platform
                             // fingerprint is unchanged, and the client reports being linked and
                             // not refused.
                             if  (!signIn       &&
-                                  key     == linkHost   &&
+                                  key     == linkedSettings &&
                                   aqara.isLinked       &&
                                  !aqara.isRefused      )
                                  return;
                             // Cleared before linking, so a failed or interrupted link leaves no
                             // match and the next apply tries again.
-                            linkHost                   = string.Empty;
+                            linkedSettings             = string.Empty;
                             usedKeys                   = true;
-                            canSrc                     = sourceId(username);
+                            tokenSource                = sourceId(username);
                             // The continue test stops the link once disposal begins, and the
                             // fingerprint is stored only after a successful link with no disposal
                             // started.
                             if  (runLink(true, ()=> !discarding) && !discarding)
-                                 linkHost              = key;
+                                 linkedSettings        = key;
                             }
                         finally
                             { if  (!usedKeys)
@@ -359,24 +359,24 @@ namespace SOLNOTEC.SDK.Aqara.Platform
         /// re-applying the same password does not sign in again.
         /// </summary>
         bool aplLogin(string username,
-                      out  bool password)
+                      out  bool signedIn)
             {
             onConsole?.Invoke("Platform.aplLogin: " + username);
-            password          = false;
+            signedIn          = false;
             string   pw       =  getOption(Strings.passwdName);
             if      (pw == string.Empty ||
-                     pw == usedToken(Strings.codeSrc))
+                     pw == savedValue(Strings.lastCode))
                      return true;
             // The password is remembered before signing in, so a rejected password is not retried
             // on the next apply.
-            usedToken(Strings.codeSrc, pw);
-            string prevSource = canSrc;
-            // Pointing canSrc at this user before signIn makes any token reported during sign-in
-            // save under this user. It is restored unless sign-in succeeds.
-            canSrc            = sourceId(username);
+            savedValue(Strings.lastCode, pw);
+            string prevSource = tokenSource;
+            // Pointing tokenSource at this user before signIn makes any token reported during
+            // sign-in save under this user. It is restored unless sign-in succeeds.
+            tokenSource       = sourceId(username);
             bool?  authenticated;
             if     ((authenticated = aqara.signIn(username, pw)) != true)
-                    canSrc  = prevSource;
+                    tokenSource = prevSource;
             if     (authenticated  == false)
                     {
                     invalidOption(Strings.passwdName,
@@ -387,19 +387,19 @@ namespace SOLNOTEC.SDK.Aqara.Platform
                     {
                     // A null result means no answer was received, so the remembered password is
                     // cleared to allow a retry on the next apply.
-                    usedToken(Strings.codeSrc,
+                    savedValue(Strings.lastCode,
                               string.Empty);
                     invalidOption(Strings.passwdName,
                                   Env.LanguageResource.loginError);
                     return false;
                     }
-            password          = true;
+            signedIn          = true;
             // After a successful sign-in, the marker is reset to the source plus ":0" unless it
             // already starts with the source and a colon. For example, source "A:us:u" gives
             // "A:us:u:0".
-            if    (!usedToken(Strings.token).StartsWith(sourceId(username) + ":",
+            if    (!savedValue(Strings.codeRequest).StartsWith(sourceId(username) + ":",
                               StringComparison.OrdinalIgnoreCase))
-                    usedToken         (Strings.token,
+                    savedValue         (Strings.codeRequest,
                                        sourceId(username) + ":0");
             return true;
             }
@@ -415,7 +415,7 @@ namespace SOLNOTEC.SDK.Aqara.Platform
                                             Strings.host,
                                             username,
                                             client));
-            string previous   = usedToken(Strings.token);
+            string previous   = savedValue(Strings.codeRequest);
                    int    colon    = previous.LastIndexOf(':');
             bool   skipping         = colon    >  0  &&
                                       previous.Substring(0, colon).Equals(sourceId(username), StringComparison.OrdinalIgnoreCase);
@@ -444,7 +444,7 @@ namespace SOLNOTEC.SDK.Aqara.Platform
             // sent. A false answer flags the username, and a null answer flags the network.
             if   ((success = aqara.requestCode(username)) == true)
                          {
-                          usedToken(Strings.token,
+                          savedValue(Strings.codeRequest,
                                     string.Format("{0}:{1}",
                                                   sourceId(username),
                                                   DateTime.UtcNow.Ticks));
@@ -460,7 +460,7 @@ namespace SOLNOTEC.SDK.Aqara.Platform
             }
         /// <summary>
         /// When the app check answers false, the handler returns without clearing anything.
-        /// Otherwise it clears the saved token for canSrc and flags the link.
+        /// Otherwise it clears the saved token for tokenSource and flags the link.
         /// </summary>
         void doInvalidToken()
             {
@@ -473,15 +473,15 @@ namespace SOLNOTEC.SDK.Aqara.Platform
                              }, null);
             }
         /// <summary>
-        /// Runs the action only on the apply thread. Elsewhere it clears linkHost so the next apply
-        /// relinks, and shows fail when one is given, so a null fail only forces the relink.
+        /// Runs the action only on the apply thread. Elsewhere it clears linkedSettings so the next
+        /// apply relinks, and shows fail when one is given, so a null fail only forces the relink.
         /// </summary>
         void applyLater(Action action,
                         string fail)
             {
             onConsole?.Invoke("Platform.applyLater: " + fail);
             if (isApplyThread)  action();
-            else  { linkHost = string.Empty;
+            else  { linkedSettings = string.Empty;
                     if  (fail !=     null   )
                         onError(                fail);
                   }
@@ -492,24 +492,24 @@ namespace SOLNOTEC.SDK.Aqara.Platform
             storeToken(key);
             }
         /// <summary>
-        /// Saves under the code slot for the current canSrc, so whichever source was set last
+        /// Saves under the tokens slot for the current tokenSource, so whichever source was set last
         /// receives the token.
         /// </summary>
         void storeToken(string newToken)
             {
-            onConsole?.Invoke("Platform.usedToken");
-            gnp().storeSavedLaterFor(Strings.code,
-                                     canSrc,
+            onConsole?.Invoke("Platform.storeToken");
+            gnp().storeSavedLaterFor(Strings.tokens,
+                                     tokenSource,
                                      newToken,
                                      ConfigurationController);
             }
         /// <summary>
-        /// Hands the client the newest saved token for canSrc and runs the link.
+        /// Hands the client the newest saved token for tokenSource and runs the link.
         /// </summary>
         bool runLink(bool push, Func<bool> proceed)
             {
-            onConsole?.Invoke("Platform.runLink " + canSrc);
-            aqara.token = gnp().getSavedNewestFor(Strings.code, canSrc);
+            onConsole?.Invoke("Platform.runLink " + tokenSource);
+            aqara.token = gnp().getSavedNewestFor(Strings.tokens, tokenSource);
             return aqara.link(push, proceed);
             }
         string sourceId(string username)
@@ -522,22 +522,22 @@ namespace SOLNOTEC.SDK.Aqara.Platform
         /// The newest saved token for this user's source, or whatever getSavedNewestFor returns
         /// when none is stored.
         /// </summary>
-        string usedHash(string username)
+        string savedToken(string username)
             {
-            onConsole?.Invoke("Platform.usedHash");
-            return gnp().getSavedNewestFor(Strings.code, sourceId(username));
+            onConsole?.Invoke("Platform.savedToken");
+            return gnp().getSavedNewestFor(Strings.tokens, sourceId(username));
             }
-        string usedToken(string key)
+        string savedValue(string key)
             {
-            onConsole?.Invoke("Platform.usedToken " + key);
+            onConsole?.Invoke("Platform.savedValue " + key);
             // A null read is turned into an empty string.
             return gnp().getSaved <string>(key, string.Empty)
                                 ?? string.Empty;
             }
-        void usedToken(string key,
+        void savedValue(string key,
                        string value)
             {
-            onConsole?.Invoke("Platform.usedToken " + key);
+            onConsole?.Invoke("Platform.savedValue " + key);
             try
                 {
                 // A null value is saved as empty, and a failed save is reported rather than
@@ -547,7 +547,7 @@ namespace SOLNOTEC.SDK.Aqara.Platform
                 }
             catch  (           Exception   ex)
                 {
-                onException("Platform.usedToken " + key, ex);
+                onException("Platform.savedValue " + key, ex);
                 }
             }
         void doAdd(SOLNOTECBaseDevice device)
@@ -619,17 +619,17 @@ namespace SOLNOTEC.SDK.Aqara.Platform
             }
         void doIncorrectIP()
             {
-            // On the apply thread the region is flagged. Elsewhere linkHost is cleared and the
-            // explained error is shown.
+            // On the apply thread the region is flagged. Elsewhere linkedSettings is cleared and
+            // the explained error is shown.
             applyLater(() => { incorrectIP(); }, Strings.incorrectIPExplained);
             }
         void incorrectIP()
             {
             invalidOption(Strings.regionName, Env.LanguageResource.badRegion);
             }
-        void doPressed(AqaraButtons devID, int button)
+        void doPressed(AqaraButtons buttons, int button)
             {
-            (pairedDevice(devID) as
+            (pairedDevice(buttons) as
              CPLLCSDKPairedButtonList)?.pressedAtDevice(button);
             }
         void incorrectAppLink()

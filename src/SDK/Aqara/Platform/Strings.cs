@@ -11,14 +11,13 @@ namespace SOLNOTEC.SDK.Aqara.Platform
         public const string host = "Aqara";
         public const string application = "application";
 
-        // Option names. Platform loads the keyIDName option into the client's appId, and the
-        // appIDName option into its keyId, so each is named and labelled by what it holds.
-        public const string keyIDName = "appId";
-        public const string keyIDPopup = "The App ID of your Aqara developer application.";
-        public const string keyIDPrompt = "App ID";
-        public const string appIDName = "keyId";
-        public const string appIDPopup = "The Key ID of your Aqara developer application.";
-        public const string appIDPrompt = "Key ID";
+        // Option names.
+        public const string appIDName = "appId";
+        public const string appIDPopup = "The App ID of your Aqara developer application.";
+        public const string appIDPrompt = "App ID";
+        public const string keyIDName = "keyId";
+        public const string keyIDPopup = "The Key ID of your Aqara developer application.";
+        public const string keyIDPrompt = "Key ID";
         public const string appSecName = "appKey";
         public const string appSecPopup = "The App Key (secret) of your Aqara developer application.";
         public const string appSecPrompt = "App Key";
@@ -42,9 +41,9 @@ namespace SOLNOTEC.SDK.Aqara.Platform
         public const string holdPrompt = "Hold time";
 
         // Hidden saved slots: tokens per source, the last code tried, the code-request marker.
-        public const string code = "code";
-        public const string codeSrc = "codeSrc";
-        public const string token = "token";
+        public const string tokens = "code";
+        public const string lastCode = "codeSrc";
+        public const string codeRequest = "token";
 
         public const string codePrefix = "Account ";
         public const string pressed = "Button";
@@ -71,8 +70,8 @@ namespace SOLNOTEC.SDK.Aqara.Platform
         {
             public const string hostName = "Aqara";
             public const string hostURL = "https://developer.aqara.com";
-            public const string keyIDInvalid = "Enter the App ID.";
-            public const string appIDInvalid = "Enter the Key ID.";
+            public const string appIDInvalid = "Enter the App ID.";
+            public const string keyIDInvalid = "Enter the Key ID.";
             public const string appSecInvalid = "Enter the App Key.";
             public const string usernameInvalid = "Enter the account.";
             public const string appNotEnabled = "The Aqara cloud does not accept this application: check the App ID, Key ID and App Key, and that the application is enabled.";
