@@ -169,13 +169,11 @@ public class AqaraSensor : SOLNOTECSensorDevice, IAqaraDevice
                 }
             }
 
-            double? raw = null, value = null;
-
             // The temperature comes from the trait found in the constructor, not from a fixed
             // code.
-            raw = value = AqaraState.number(State.get(temperatureTrait));
+            double? value = AqaraState.number(State.get(temperatureTrait));
 
-            if (raw != null)
+            if (value != null)
             {
                 // Values beyond ±200 are taken as hundredths, so 2350 becomes 23.5 while 23.5
                 // stays as it is.
@@ -183,47 +181,47 @@ public class AqaraSensor : SOLNOTECSensorDevice, IAqaraDevice
                 isCelsius = true;
             }
 
-            raw = value = State.getDouble(TRAIT_HUMIDITY);
+            value = State.getDouble(TRAIT_HUMIDITY);
 
-            if (raw != null)
+            if (value != null)
             {
                 // Humidity above 100 is taken as hundredths, so 4560 gives 46 after rounding. The
                 // result is clamped to 0..100.
                 humidity = (long)Math.Max(0, Math.Min(100, Math.Round((double)value > 100 ? (double)value / 100 : (double)value)));
             }
 
-            raw = value = State.getDouble(TRAIT_ILLUMINANCE);
+            value = State.getDouble(TRAIT_ILLUMINANCE);
 
-            if (raw != null)
+            if (value != null)
             {
                 lightLevel = (long)Math.Max(0, Math.Round((double)value));
             }
 
-            raw = value = State.getDouble(TRAIT_PRESSURE);
+            value = State.getDouble(TRAIT_PRESSURE);
 
-            if (raw != null)
+            if (value != null)
             {
                 // Pressure above 2000 is divided by 100 and anything else is multiplied by 10, so
                 // 101325 and 101.3 both land near 1013 hPa.
                 pressure = (double)value > 2000 ? (double)value / 100 : (double)value * 10;
             }
 
-            raw = value = State.getDouble(TRAIT_ELECTRICAL_MEASUREMENT_POWER);
-            if (raw != null) { powerMeter.power = (double)value; }
+            value = State.getDouble(TRAIT_ELECTRICAL_MEASUREMENT_POWER);
+            if (value != null) { powerMeter.power = (double)value; }
 
-            raw = value = State.getDouble(TRAIT_EM_ENERGY);
+            value = State.getDouble(TRAIT_EM_ENERGY);
             // Energy is divided by 1000, so 2500 becomes 2.5.
-            if (raw != null) { powerMeter.energy = (double)value / 1000; }
+            if (value != null) { powerMeter.energy = (double)value / 1000; }
 
-            raw = value = State.getDouble(TRAIT_EM_VOLTAGE);
-            if (raw != null) { powerMeter.voltage = (double)value; }
+            value = State.getDouble(TRAIT_EM_VOLTAGE);
+            if (value != null) { powerMeter.voltage = (double)value; }
 
-            raw = value = State.getDouble(TRAIT_EM_AMPERAGE);
-            if (raw != null) { powerMeter.amperage = (double)value; }
+            value = State.getDouble(TRAIT_EM_AMPERAGE);
+            if (value != null) { powerMeter.amperage = (double)value; }
 
-            raw = value = State.getDouble(TRAIT_POWER_BATTERY);
+            value = State.getDouble(TRAIT_POWER_BATTERY);
 
-            if (raw != null)
+            if (value != null)
             {
                 double max = State.trait(TRAIT_POWER_BATTERY).Max ?? 100;
 
