@@ -48,16 +48,16 @@ namespace SOLNOTEC.Devices
 			this.Endpoint = endpoint;
 			// With many, the endpoint becomes an ID suffix, for example "did:2", so endpoints of
 			// one device get distinct IDs; the name then gets the endpoint's name.
-			AqaraDevice.establish(this, owner, state, endpoint, many ? string.Format("{0}", endpoint) : null);
+			AqaraDevice.establish(this, owner, state, endpoint, many ? endpoint.ToString() : null);
 			if (many)
 				Name = AqaraDevice.nameOf(state, AqaraRelay.endpointName(state, endpoint));
 
 			_Position = state.trait(AqaraElementCode.currentPosition, endpoint);
 			// The endpoint's own windowOpenSetting trait; without one, the first of the whole device.
 			_TargetPosition = state.trait(AqaraElementCode.windowOpenSetting, endpoint) ?? state.Traits.FirstOrDefault(t => { return t.Code == AqaraElementCode.windowOpenSetting; });
-			_OpenValue = _TargetPosition == null ? null : _TargetPosition.valueOf(new string[] { AqaraElementCode.setOpen });
-			_CloseValue = _TargetPosition == null ? null : _TargetPosition.valueOf(new string[] { AqaraElementCode.setClose });
-			_StopValue = _TargetPosition == null ? null : _TargetPosition.valueOf(new string[] { AqaraElementCode.setStop, AqaraElementCode.windowOpenStop });
+			_OpenValue = _TargetPosition == null ? null : _TargetPosition.valueOf(AqaraElementCode.setOpen);
+			_CloseValue = _TargetPosition == null ? null : _TargetPosition.valueOf(AqaraElementCode.setClose);
+			_StopValue = _TargetPosition == null ? null : _TargetPosition.valueOf(AqaraElementCode.setStop, AqaraElementCode.windowOpenStop);
 			
 			// curtain or shade, by model
 			Category = state.Model.IndexOf("curtain", StringComparison.OrdinalIgnoreCase) >= 0 ? SOLNOTECCoverCat.curtain : SOLNOTECCoverCat.rollershade;
@@ -176,7 +176,7 @@ namespace SOLNOTEC.Devices
 				double? dpos = State.getDouble(AqaraElementCode.curtainLevelController, Endpoint);
 				// curtainLevelController wins over currentPosition; when neither is present,
 				// position keeps its last value.
-				double? dpos1 = dpos != null ? dpos : State.getDouble(AqaraElementCode.currentPosition, Endpoint);
+				double? dpos1 = dpos ?? State.getDouble(AqaraElementCode.currentPosition, Endpoint);
 				if (dpos1 != null)
 					position = aq2float(dpos1.Value);
 

@@ -41,10 +41,6 @@ namespace SOLNOTEC.Devices
     private bool anj = true;
     private List<AqaraTrait> ank = new List<AqaraTrait>();
 
-    public AqaraState() : base()
-    {
-    }
-
     public string Did
     {
       get => this.anb;
@@ -109,7 +105,7 @@ namespace SOLNOTEC.Devices
 
     public override string ToString()
     {
-      return string.Format("{0} {1} ({2}) traits={3} online={4}", new object[] { this.Did, this.Name, this.Model, this.Traits.Count, this.isOnline });
+      return string.Format("{0} {1} ({2}) traits={3} online={4}", this.Did, this.Name, this.Model, this.Traits.Count, this.isOnline);
     }
 
     /// <summary>
@@ -209,9 +205,7 @@ namespace SOLNOTEC.Devices
     public static List<AqaraTrait> traitsOf(JToken endpoints)
     {
       List<AqaraTrait> traits = new List<AqaraTrait>();
-      JArray list = endpoints as JArray;
-      if (!(endpoints is JArray))
-        list = (endpoints as JObject)?["endpoints"] as JArray;
+      JArray list = endpoints as JArray ?? (endpoints as JObject)?["endpoints"] as JArray;
       if (list == null)
         return traits;
       foreach (JObject endpoint in list.OfType<JObject>())
@@ -293,7 +287,7 @@ namespace SOLNOTEC.Devices
     /// value. Reads look values up by a trait's Path with the dictionary's default case-sensitive
     /// comparison, so endpoint, function and code must match the descriptor exactly.
     /// </summary>
-    public void @set(int endpoint, string function, string code, JToken value)
+    public void set(int endpoint, string function, string code, JToken value)
     {
       lock (this.amz)
         this.ana[AqaraTrait.path(endpoint, function, code)] = value;
@@ -307,7 +301,7 @@ namespace SOLNOTEC.Devices
         return this.ana.ContainsKey(t.Path);
     }
 
-    public JToken @get(AqaraTrait t)
+    public JToken get(AqaraTrait t)
     {
       if (t == null)
         return null;
@@ -318,7 +312,7 @@ namespace SOLNOTEC.Devices
       }
     }
 
-    public JToken @get(string code, int endpoint = -1) => this.get(this.trait(code, endpoint));
+    public JToken get(string code, int endpoint = -1) => this.get(this.trait(code, endpoint));
 
     public double? getDouble(string code, int endpoint = -1)
     {

@@ -35,10 +35,6 @@ namespace SOLNOTEC.Devices
     /// </summary>
     private Dictionary<string, string> aol = new Dictionary<string, string>();
 
-    public AqaraTrait() : base()
-    {
-    }
-
     public int Endpoint
     {
       get => this.anz;
@@ -121,7 +117,7 @@ namespace SOLNOTEC.Devices
 
     public override string ToString()
     {
-      return string.Format("{0} type={1} unit={2} r={3} w={4} min={5} max={6} step={7} enums={8}", new object[] { this.Path, this.Type, this.Unit, this.isReadable, this.isWritable, this.Min, this.Max, this.Step, this.Enums.Count });
+      return string.Format("{0} type={1} unit={2} r={3} w={4} min={5} max={6} step={7} enums={8}", this.Path, this.Type, this.Unit, this.isReadable, this.isWritable, this.Min, this.Max, this.Step, this.Enums.Count);
     }
 
     /// <summary>
