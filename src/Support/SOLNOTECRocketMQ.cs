@@ -91,7 +91,7 @@ namespace SOLNOTEC.Support
 			/// </summary>
 			public int consecutiveErrors;
 			/// <summary>
-			/// Set when a pull is sent; ScanHeartbeatTimeouts compares it with the current time to
+			/// Set when a pull is sent; ScanStalePulls compares it with the current time to
 			/// find stuck pulls.
 			/// </summary>
 			public DateTime inFlightSince;
@@ -146,7 +146,7 @@ namespace SOLNOTEC.Support
 		/// Set to milliseconds since 1970 UTC at each open and sent as subVersion in heartbeats and
 		/// pull requests.
 		/// </summary>
-		private long heartbeatTimeoutMs;
+		private long subVersion;
 		/// <summary>
 		/// One or more name server addresses separated by semicolons; FetchRoutes uses the first
 		/// that answers with code 0.
@@ -199,7 +199,7 @@ namespace SOLNOTEC.Support
 			onConsole?.Invoke(string.Format("RunOpenEpoch: e={0}", e));
 			// A background thread doesn't keep the process alive if it is still connecting at
 			// shutdown.
-			new Thread(new ThreadStart(() => Open(e))){
+			new Thread(() => Open(e)){
 				IsBackground = true,
 				Name = "RocketMQ.open",
 			}.Start();
@@ -290,7 +290,7 @@ namespace SOLNOTEC.Support
 
 				// Taken once per attempt, so heartbeats and pulls of one attempt carry the same
 				// value.
-				heartbeatTimeoutMs = (long)(DateTime.UtcNow - new DateTime(1970, 1, 1)).TotalMilliseconds;
+				subVersion = (long)(DateTime.UtcNow - new DateTime(1970, 1, 1)).TotalMilliseconds;
 
 				foreach (KeyValuePair<string, List<int>> route in routes)
 				{
@@ -342,7 +342,7 @@ namespace SOLNOTEC.Support
 						session.client = rc;
 						session.queueId = route.Value[q];
 						session.loopEpoch = e;
-						long offset = ResolvePullOffsetLocked(rc, session.queueId);
+						long offset = ResolvePullOffset(rc, session.queueId);
 						if (offset < 0)
 						{
 							ScheduleRebuild(e, string.Format("offset resolve failed: broker={0} queue={1}", route.Key, session.queueId));
@@ -366,7 +366,7 @@ namespace SOLNOTEC.Support
 					attempts = 0;
 					sessionsToPull = new List<PullSession>(sessions);
 					hbTimer = new SOLNOTECTimer(SendHeartbeats, 30, true, false);
-					watchdog = new SOLNOTECTimer(ScanHeartbeatTimeouts, 10, true, false);
+					watchdog = new SOLNOTECTimer(ScanStalePulls, 10, true, false);
 				}
 				// Pulls start outside the lock because PullAsync takes stLock itself and sends on
 				// the network.
@@ -449,7 +449,7 @@ namespace SOLNOTEC.Support
 			foreach (JToken q in queueData)
 			{
 				string name = (string)q["brokerName"];
-				int wq = (int?)q["writeQueueNums"] ?? 0;
+				int writeQueueNums = (int?)q["writeQueueNums"] ?? 0;
 				int perm = (int?)q["perm"] ?? 4;
 
 				// A missing perm defaults to 4 and passes; queue data for a broker with no known
@@ -465,17 +465,17 @@ namespace SOLNOTEC.Support
 
 				// Queue ids run from 0 to writeQueueNums-1, e.g. 4 gives 0,1,2,3; a second
 				// queueData entry for the same address appends its ids again.
-				for (int i = 0; i < wq; i++) ids.Add(i);
+				for (int i = 0; i < writeQueueNums; i++) ids.Add(i);
 			}
 
 			return routes;
 		}
 
-		private long ResolvePullOffsetLocked(RemoteClient client, int queueId)
+		private long ResolvePullOffset(RemoteClient client, int queueId)
 		{
 			// Returns the stored offset if it is positive, else the offset from a second request;
 			// -1 tells Open to rebuild.
-			onConsole?.Invoke(string.Format("ResolvePullOffsetLocked: queue={0}", queueId));
+			onConsole?.Invoke(string.Format("ResolvePullOffset: queue={0}", queueId));
 			Response response = Request(client, 14, new Dictionary<string, string>
 				{
 					{ "consumerGroup", consumerGroup },
@@ -511,7 +511,7 @@ namespace SOLNOTEC.Support
 		private byte[] BuildHeartbeat()
 		{
 			// Built anew on every call, so it carries the current clientId, tags and
-			// heartbeatTimeoutMs; Open sets clientId before the first call.
+			// subVersion; Open sets clientId before the first call.
 			onConsole?.Invoke("BuildHeartbeat: " + clientId);
 			JObject subscriptionData = new JObject
 			{
@@ -520,7 +520,7 @@ namespace SOLNOTEC.Support
 				{ "subString", tags },
 				{ "tagsSet", new JArray() },
 				{ "codeSet", new JArray() },
-				{ "subVersion", heartbeatTimeoutMs },
+				{ "subVersion", subVersion },
 				{ "expressionType", "TAG" }
 			};
 			JObject consumerData = new JObject
@@ -559,12 +559,12 @@ namespace SOLNOTEC.Support
 		}
 
 		// a pull still in flight after 45s is treated as stalled and rebuilds the connection set
-		private void ScanHeartbeatTimeouts()
+		private void ScanStalePulls()
 		{
 			// Runs on the watchdog timer. 45 seconds is three times the 15000 ms suspend timeout
 			// sent with each pull. Only the first stale session found is reported, and its
 			// loopEpoch makes the rebuild do nothing if the attempt was already replaced.
-			onConsole?.Invoke("ScanHeartbeatTimeouts");
+			onConsole?.Invoke("ScanStalePulls");
 			PullSession stale = null;
 			lock (stLock)
 			{
@@ -613,7 +613,7 @@ namespace SOLNOTEC.Support
 				{ "commitOffset", session.nextOffset.ToString() },
 				{ "suspendTimeoutMillis", 15000.ToString() },
 				{ "subscription", tags },
-				{ "subVersion", heartbeatTimeoutMs.ToString() },
+				{ "subVersion", subVersion.ToString() },
 				{ "expressionType", "TAG" }
 			}, null, response => IssueNextPull(session, response), false);
 		}
