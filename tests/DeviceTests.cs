@@ -15,7 +15,7 @@ using Xunit;
 
 namespace Tests
 {
-    /// <summary>Jobs 6-9: device objects a link makes, writing to the in-process cloud stand-in; 16: weather beans.</summary>
+    /// <summary>Device objects a link makes, writing to the in-process cloud stand-in, and the weather beans.</summary>
     public class DeviceTests : IDisposable
     {
         readonly ConcurrentQueue<string> lines = new ConcurrentQueue<string>();
@@ -60,7 +60,7 @@ namespace Tests
             return s;
         }
 
-        [Fact] // job 6
+        [Fact]
         public void LightsWriteOnOffLevelTemperatureAndColourInEachTraitsScale()
         {
             AqaraLight cct = Get<AqaraLight>("lumi.light1"), rgb = Get<AqaraLight>("lumi.light2");
@@ -101,7 +101,7 @@ namespace Tests
             Assert.Equal(s, light.S, 3);
         }
 
-        [Fact] // job 7
+        [Fact]
         public void CoversOpenCloseStopAndPositionWithAndWithoutAPositionTraitAndInverted()
         {
             AqaraCover c = Get<AqaraCover>("lumi.curtain1");
@@ -134,7 +134,7 @@ namespace Tests
             Assert.Equal("curtain_operation=0", Writes(first, first.setOpen));
         }
 
-        [Fact] // job 8
+        [Fact]
         public void RelaysSwitchOnAndOffAndAReadOnlyOneSendsNothing()
         {
             AqaraRelay left = Get<AqaraRelay>("lumi.switch1:e1"), right = Get<AqaraRelay>("lumi.switch1:e2"), plug = Get<AqaraRelay>("lumi.plug1");
@@ -148,7 +148,7 @@ namespace Tests
             Assert.Equal("", Writes(fixedOne, () => { fixedOne.setClose(); fixedOne.setOpen(); }));
         }
 
-        [Fact] // job 9
+        [Fact]
         public void SensorsTakeTheirKindAndConvertTheirReadings()
         {
             AqaraSensor motion = Get<AqaraSensor>("lumi.motion1"), climate = Get<AqaraSensor>("lumi.weather1"), meter = Get<AqaraSensor>("lumi.plug1:sensor");
@@ -164,7 +164,7 @@ namespace Tests
             Assert.Equal((75L, 1013.0), (made.batteryLevel, Math.Round(made.pressure, 6)));
         }
 
-        [Fact] // job 9: the orientation hold
+        [Fact] // the orientation hold
         public void AnOrientationSensorHoldsADetectionForAtLeastFiveSeconds()
         {
             client.holdSeconds = 1;
@@ -182,7 +182,7 @@ namespace Tests
             Assert.InRange(watch.Elapsed.TotalSeconds, 4.9, 8);
         }
 
-        [Fact] // job 16
+        [Fact]
         public void WeatherBeansWriteTheirLogLines()
         {
             CultureInfo.CurrentCulture = CultureInfo.InvariantCulture;

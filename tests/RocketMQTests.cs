@@ -1,4 +1,4 @@
-// Job 14 (the RocketMQ consumer against the stand-in broker) and the consumer's part of job 13 (Dispose commits).
+// The RocketMQ consumer against the stand-in broker, and its Dispose committing offsets.
 using System;
 using System.Collections.Generic;
 using System.IO;
