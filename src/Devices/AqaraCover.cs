@@ -181,16 +181,16 @@ namespace SOLNOTEC.Devices
 					position = aq2float(dpos1.Value);
 
 				// update state
-				AqaraTrait apos = State.trait(AqaraElementCode.windowOpenMode, Endpoint);
+				AqaraTrait modeTrait = State.trait(AqaraElementCode.windowOpenMode, Endpoint);
 				// Maps the raw windowOpenMode value to its key through the trait; a missing trait
 				// or unknown value gives an empty string, which matches neither open nor close.
-				string ext = apos == null ? string.Empty : apos.keyOf(State.getString(AqaraElementCode.windowOpenMode, Endpoint)) ?? string.Empty;
+				string mode = modeTrait == null ? string.Empty : modeTrait.keyOf(State.getString(AqaraElementCode.windowOpenMode, Endpoint)) ?? string.Empty;
 				// Motion from windowOpenMode wins. Only without it does position decide: 0.005
 				// gives closed, 0.995 gives open and 0.5 gives stopped. With no position reading,
 				// the state stays as it was.
-				if (ext.IndexOf(AqaraElementCode.setOpen, StringComparison.OrdinalIgnoreCase) >= 0)
+				if (mode.IndexOf(AqaraElementCode.setOpen, StringComparison.OrdinalIgnoreCase) >= 0)
 					state = SOLNOTECMoveState.opening;
-				else if (ext.IndexOf(AqaraElementCode.setClose, StringComparison.OrdinalIgnoreCase) >= 0)
+				else if (mode.IndexOf(AqaraElementCode.setClose, StringComparison.OrdinalIgnoreCase) >= 0)
 					state = SOLNOTECMoveState.closing;
 				else if (dpos1 != null)
 					state = position <= 0.01 ? SOLNOTECMoveState.closed : position >= 0.99 ? SOLNOTECMoveState.open : SOLNOTECMoveState.stopped;

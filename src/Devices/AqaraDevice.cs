@@ -35,10 +35,10 @@ namespace SOLNOTEC.Devices
 		/// </summary>
 		public static void available(SOLNOTECBaseDevice device, SOLNOTECAqara owner, AqaraState state)
         {
-			bool? bol = state.getBool(AqaraElementCode.online, 0);
+			bool? online = state.getBool(AqaraElementCode.online, 0);
 			// A device is available only when the hub and the device are both online and the
 			// online element is not false; a missing element counts as true.
-			device.isAvailable = owner.isOnline && state.isOnline && (bol == null || bol.Value);
+			device.isAvailable = owner.isOnline && state.isOnline && (online == null || online.Value);
 		}
 
 		/// <summary>
