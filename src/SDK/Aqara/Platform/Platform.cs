@@ -492,8 +492,8 @@ namespace SOLNOTEC.SDK.Aqara.Platform
             storeToken(key);
             }
         /// <summary>
-        /// Saves under the tokens slot for the current tokenSource, so whichever source was set last
-        /// receives the token.
+        /// Saves under the tokens slot for the current tokenSource, so whichever source was set
+        /// last receives the token.
         /// </summary>
         void storeToken(string newToken)
             {
